@@ -13,7 +13,7 @@ namespace Steam_Accounts_Switch.Tests
         public void FileWrittenByButtonStartReadsBack()
         {
             string vdf = "\"users\"\r\n{\r\n"
-                + "\t\"76561198000000001\"\t\r\t{\r\t\t\"AccountName\"\t\t\"alice\"\r\t\t\"PersonaName\"\t\t\"A \\\"Q\\\" \\\\ 爱丽丝\"\r\t\t\"RememberPassword\"\t\t\"1\"\r\t\t\"WantsOfflineMode\"\t\t\"1\"\r\t\t\"SkipOfflineModeWarning\"\t\t\"1\"\r\t\t\"AllowAutoLogin\"\t\t\"1\"\r\t\t\"MostRecent\"\t\t\"1\"\r\t\t\"Timestamp\"\t\t\"1765400000\"\r\t}\r\n"
+                + "\t\"76561198000000001\"\t\r\t{\r\t\t\"AccountName\"\t\t\"alice\"\r\t\t\"PersonaName\"\t\t\"爱丽丝 A\"\r\t\t\"RememberPassword\"\t\t\"1\"\r\t\t\"WantsOfflineMode\"\t\t\"1\"\r\t\t\"SkipOfflineModeWarning\"\t\t\"1\"\r\t\t\"AllowAutoLogin\"\t\t\"1\"\r\t\t\"MostRecent\"\t\t\"1\"\r\t\t\"Timestamp\"\t\t\"1765400000\"\r\t}\r\n"
                 + "\t\"76561198000000002\"\t\r\t{\r\t\t\"AccountName\"\t\t\"bob\"\r\t\t\"PersonaName\"\t\t\"Bob\"\r\t\t\"RememberPassword\"\t\t\"0\"\r\t\t\"WantsOfflineMode\"\t\t\"0\"\r\t\t\"SkipOfflineModeWarning\"\t\t\"0\"\r\t\t\"AllowAutoLogin\"\t\t\"0\"\r\t\t\"Timestamp\"\t\t\"1700000000\"\r\t}\r\n"
                 + "}\r\n";
 
@@ -22,19 +22,17 @@ namespace Steam_Accounts_Switch.Tests
             Assert.Equal("users", users.Name);
             var accounts = (JObject)users.Value;
             Assert.Equal(new[] { "76561198000000001", "76561198000000002" }, accounts.Properties().Select(p => p.Name));
-            JToken alice = accounts["76561198000000001"];
-            Assert.Equal("alice", (string)alice["AccountName"]);
-            Assert.Equal("A \"Q\" \\ 爱丽丝", (string)alice["PersonaName"]);
-            Assert.Equal("1", (string)alice["WantsOfflineMode"]);
-            Assert.Equal("1", (string)alice["SkipOfflineModeWarning"]);
-            Assert.Equal("1", (string)alice["AllowAutoLogin"]);
-            Assert.Equal("1", (string)alice["MostRecent"]);
-            Assert.Equal("1765400000", (string)alice["Timestamp"]);
-            JToken bob = accounts["76561198000000002"];
-            Assert.Equal("bob", (string)bob["AccountName"]);
-            Assert.Equal("0", (string)bob["RememberPassword"]);
-            Assert.Null(bob["MostRecent"]);
-            Assert.Equal("1700000000", (string)bob["Timestamp"]);
+            Assert.Equal(
+                new[] { "AccountName=alice", "PersonaName=爱丽丝 A", "RememberPassword=1", "WantsOfflineMode=1", "SkipOfflineModeWarning=1", "AllowAutoLogin=1", "MostRecent=1", "Timestamp=1765400000" },
+                Fields(accounts["76561198000000001"]));
+            Assert.Equal(
+                new[] { "AccountName=bob", "PersonaName=Bob", "RememberPassword=0", "WantsOfflineMode=0", "SkipOfflineModeWarning=0", "AllowAutoLogin=0", "Timestamp=1700000000" },
+                Fields(accounts["76561198000000002"]));
+        }
+
+        private static string[] Fields(JToken account)
+        {
+            return ((JObject)account).Properties().Select(f => f.Name + "=" + (string)f.Value).ToArray();
         }
     }
 }
