@@ -383,7 +383,7 @@ namespace Steam_Accounts_Switch
                                 ? $"\r\t\t\"MostRecent\"\t\t\"{a.MostRecent}\""
                                 : "";
 
-                            sBuilder.AppendLine($"\t\"{a.SteamID64}\"\t\r\t{{\r\t\t\"AccountName\"\t\t\"{a.AccountName}\"\r\t\t\"PersonaName\"\t\t\"{a.PersonaName}\"\r\t\t\"RememberPassword\"\t\t\"{a.RememberPassword}\"\r\t\t\"WantsOfflineMode\"\t\t\"{a.WantsOfflineMode}\"\r\t\t\"SkipOfflineModeWarning\"\t\t\"{a.SkipOfflineModeWarning}\"\r\t\t\"AllowAutoLogin\"\t\t\"{a.AllowAutoLogin}\"{mostRecentLine}\r\t\t\"Timestamp\"\t\t\"{a.Timestamp}\"\r\t}}");
+                            sBuilder.AppendLine($"\t\"{a.SteamID64}\"\t\r\t{{\r\t\t\"AccountName\"\t\t\"{a.AccountName}\"\r\t\t\"PersonaName\"\t\t\"{a.PersonaName.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"\r\t\t\"RememberPassword\"\t\t\"{a.RememberPassword}\"\r\t\t\"WantsOfflineMode\"\t\t\"{a.WantsOfflineMode}\"\r\t\t\"SkipOfflineModeWarning\"\t\t\"{a.SkipOfflineModeWarning}\"\r\t\t\"AllowAutoLogin\"\t\t\"{a.AllowAutoLogin}\"{mostRecentLine}\r\t\t\"Timestamp\"\t\t\"{a.Timestamp}\"\r\t}}");
                         }
                     }
                 }
