@@ -60,7 +60,7 @@ namespace Steam_Accounts_Switch
                 }
             }
 
-            public string Steamdir()
+            public string LoginUsersVdfPath()
             {
                 string steamPath = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\Valve\\Steam", "SteamPath", null);
 
@@ -180,9 +180,9 @@ namespace Steam_Accounts_Switch
                         if (long.TryParse(timestamp, out long unixTimestamp))
                         {
                             // 转换为本地时间
-                            DateTime utc8Time = DateTimeOffset
+                            DateTime localTime = DateTimeOffset
                                 .FromUnixTimeSeconds(unixTimestamp).LocalDateTime;
-                            formattedTimestamp = utc8Time.ToString("yyyy年M月d日");
+                            formattedTimestamp = localTime.ToString("yyyy年M月d日");
                         }
 
                         // 查找对应的头像文件
@@ -389,14 +389,14 @@ namespace Steam_Accounts_Switch
                 }
 
                 sBuilder.AppendLine("}");
-                string x = sBuilder.ToString();
-                Console.WriteLine(x);
-                string y = MainWindow.VdfConfig.Instance.Steamdir();
-                Console.WriteLine(y);
+                string vdfText = sBuilder.ToString();
+                Console.WriteLine(vdfText);
+                string vdfPath = MainWindow.VdfConfig.Instance.LoginUsersVdfPath();
+                Console.WriteLine(vdfPath);
                 try
                 {
                     // 将反序列化新构建的vdf直接覆写源文件
-                    File.WriteAllText(y, x);
+                    File.WriteAllText(vdfPath, vdfText);
                     Console.WriteLine("文件写入成功！");
                 }
                 catch (Exception ex)
@@ -484,7 +484,7 @@ namespace Steam_Accounts_Switch
                         if (isMouseClickSelection_)
                         {
                             isMouseClickSelection_ = false; // 重置标志
-                            Button_Click_1(sender, new RoutedEventArgs());
+                            Button_NewAccount(sender, new RoutedEventArgs());
                         }
                         else
                         {
@@ -541,7 +541,7 @@ namespace Steam_Accounts_Switch
         }
 
         // 新建账户按钮
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void Button_NewAccount(object sender, RoutedEventArgs e)
         {
             var registryKey = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam", true);
             if (registryKey != null)
