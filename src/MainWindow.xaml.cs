@@ -161,7 +161,7 @@ namespace Steam_Accounts_Switch
         {
             try
             {
-                var Deserialized = MainWindow.VdfConfig.Instance.DeserializedProperty;
+                var Deserialized = VdfConfig.Instance.DeserializedProperty;
 
                 // 构建头像目录路径
                 string steamPath = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\Valve\\Steam", "SteamPath", null);
@@ -172,7 +172,7 @@ namespace Steam_Accounts_Switch
                 {
                     if (GetVdfValue(p.Value, "RememberPassword", "0") == "1")
                     {
-                        string steamId = p.Name.ToString();
+                        string steamId = p.Name;
 
                         // 时间戳转换
                         string timestamp = GetVdfValue(p.Value, "Timestamp", "0");
@@ -303,7 +303,7 @@ namespace Steam_Accounts_Switch
 
             try
             {
-                var Deserialized = MainWindow.VdfConfig.Instance.DeserializedProperty;
+                var Deserialized = VdfConfig.Instance.DeserializedProperty;
 
                 // 构建新的login（用于生成全新文件）
                 StringBuilder sBuilder = new StringBuilder();
@@ -315,8 +315,7 @@ namespace Steam_Accounts_Switch
                 {
                     List<AccountData> accounts = new List<AccountData>();
 
-                    ComboBox comboBox = combobox1;
-                    if (comboBox.SelectedItem is AccountData accountData)
+                    if (combobox1.SelectedItem is AccountData accountData)
                     {
 
                         // 修改steamlogin
@@ -352,7 +351,7 @@ namespace Steam_Accounts_Switch
 
                         accounts.Add(new AccountData
                         {
-                            SteamID64 = p.Name.ToString(),
+                            SteamID64 = p.Name,
 
                             // 大小写不敏感读取
                             AccountName = GetVdfValue(p.Value, "AccountName", ""),
@@ -391,7 +390,7 @@ namespace Steam_Accounts_Switch
                 sBuilder.AppendLine("}");
                 string vdfText = sBuilder.ToString();
                 Console.WriteLine(vdfText);
-                string vdfPath = MainWindow.VdfConfig.Instance.LoginUsersVdfPath();
+                string vdfPath = VdfConfig.Instance.LoginUsersVdfPath();
                 Console.WriteLine(vdfPath);
                 try
                 {
